@@ -1,0 +1,6 @@
+namespace VDSL2Tool
+{
+    public partial class App
+    {
+    }
+}
