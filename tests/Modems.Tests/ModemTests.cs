@@ -72,6 +72,38 @@ namespace Modems.Tests
             }
         }
 
+        [Fact]
+        public void FritzboxReadsEveryFigureAfterItsWebLogin()
+        {
+            Fritzbox modem = new Fritzbox();
+            modem.SetHost(Web);
+            modem.SetPass("OLOVDSL2");
+
+            ModemData data = Read(modem);
+
+            Assert.Equal(16500, data.downstream);
+            Assert.Equal(2000, data.upstream);
+            Assert.Equal(23128, data.calcmaxdownstream);
+            Assert.Equal(4845, data.calcmaxupstream);
+            Assert.Equal(335, data.distanceAVG);
+            Assert.Equal(6.5, data.training);
+            Assert.Equal(0, data.att);
+            Assert.Equal("17a", data.profile);
+        }
+
+        [Fact]
+        public void FritzboxWithWrongPasswordReadsNoFigures()
+        {
+            Fritzbox modem = new Fritzbox();
+            modem.SetHost(Web);
+            modem.SetPass("wrong");
+
+            ModemData data = Read(modem);
+
+            Assert.Equal(0, data.downstream);
+            Assert.Null(data.profile);
+        }
+
         [Theory]
         [InlineData("127.0.0.1", "wrong")]
         [InlineData("127.0.0.2", "OLOVDSL2")]

@@ -114,6 +114,19 @@ namespace Modems
                 post += "&getpage=../html/de/menus/menu2.html";
                 post += "&var:menu=internet";
                 post += "&var:pagenam=adsl";
+
+                // The form's getpage path is relative to /cgi-bin/.
+                response.Close();
+                httpWebRequest = (HttpWebRequest)WebRequest.Create(Host + "/cgi-bin/webcm");
+                httpWebRequest.Method = "POST";
+                httpWebRequest.ContentType = "application/x-www-form-urlencoded";
+                using (StreamWriter writer = new StreamWriter(httpWebRequest.GetRequestStream()))
+                {
+                    writer.Write(post);
+                }
+
+                response = httpWebRequest.GetResponse();
+                reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8);
                 return true;
             }
             catch (Exception e)
@@ -126,6 +139,7 @@ namespace Modems
         public ModemData Read()
         {
             StringBuilder b = new StringBuilder();
+            b.Append(reader.ReadToEnd());
             Close();
 
             return processData(b);
