@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using Modems;
 using Xunit;
@@ -102,6 +103,33 @@ namespace Modems.Tests
 
             Assert.Equal(0, data.downstream);
             Assert.Null(data.profile);
+        }
+
+        /// <summary>
+        /// The example reads Sagem from a folder without TelnetExpect.dll: Modems' module
+        /// initializer has attached Costura.AssemblyLoader, which loads it from Modems' resources.
+        /// </summary>
+        [Fact]
+        public void ExampleReadsSagemWithTelnetExpectOnlyEmbeddedInModems()
+        {
+            string folder = Directory.CreateTempSubdirectory("example").FullName;
+            foreach (string file in new[] { "ReadModem.dll", "ReadModem.runtimeconfig.json", "Modems.dll", "Newtonsoft.Json.dll" })
+            {
+                File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(folder, file));
+            }
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", "ReadModem.dll Sagem 127.0.0.1")
+            {
+                WorkingDirectory = folder,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+
+            using Process example = Process.Start(start);
+            string output = example.StandardOutput.ReadToEnd() + example.StandardError.ReadToEnd();
+            example.WaitForExit();
+
+            Assert.Contains("\"downstream\":16500", output);
+            Assert.Equal(0, example.ExitCode);
         }
 
         [Theory]

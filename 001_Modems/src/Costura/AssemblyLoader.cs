@@ -97,6 +97,7 @@ namespace Costura
         /// Must run before any code touches an embedded dependency, because resolution only happens
         /// through this handler.
         /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
         public static void Attach()
         {
             var currentDomain = AppDomain.CurrentDomain;

@@ -93,6 +93,7 @@ namespace Costura
             return Assembly.Load(assemblyData);
         }
 
+        [System.Runtime.CompilerServices.ModuleInitializer]
         public static void Attach()
         {
             AppDomain currentDomain = AppDomain.CurrentDomain;
