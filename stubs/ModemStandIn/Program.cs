@@ -78,16 +78,16 @@ namespace ModemStandIn
             string line;
             while ((line = ReadLine(net, ref echo)) != null && line != "exit")
             {
-                string file = line.StartsWith("vdsl ") ? Path.Combine(Folder, line.Substring(5).Trim()) : null;
+                string text = line.StartsWith("vdsl ") ? FileText(line.Substring(5).Trim()) : null;
                 string answer;
                 if (line == "shell")
                 {
                     prompt = "# ";
                     answer = "";
                 }
-                else if (file != null && File.Exists(file))
+                else if (text != null)
                 {
-                    answer = File.ReadAllText(file) + "\r\n";
+                    answer = text + "\r\n";
                 }
                 else
                 {
@@ -140,10 +140,9 @@ namespace ModemStandIn
                     string[][] form = body.Split('&').Select(f => f.Split('=', 2)).Where(f => f.Length == 2).ToArray();
                     string response = form.LastOrDefault(f => f[0] == "login:command/response")?[1];
                     string name = form.LastOrDefault(f => f[0] == "var:pagenam")?[1];
-                    string file = name == null ? null : Path.Combine(Folder, name);
-                    if (response == challenge + "-" + Md5(challenge + "-" + Password) && File.Exists(file))
+                    if (response == challenge + "-" + Md5(challenge + "-" + Password) && name != null)
                     {
-                        page = File.ReadAllText(file);
+                        page = FileText(name);
                     }
                 }
                 if (page == null)
@@ -155,6 +154,13 @@ namespace ModemStandIn
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
             }
+        }
+
+        /// <summary>The text of the file of that name in the folder, or null when there is none.</summary>
+        private static string FileText(string name)
+        {
+            string file = Path.Combine(Folder, name);
+            return File.Exists(file) ? File.ReadAllText(file) : null;
         }
 
         private static string Md5(string text)
