@@ -49,7 +49,7 @@ namespace VDSL2Tool
 
         /// <summary>
         /// This handler runs on the UI thread, so it can touch controls directly. An exception
-        /// thrown in DoWork is rethrown here by the cast of e.Result.
+        /// thrown in DoWork arrives in e.Error and is shown as a failure.
         /// </summary>
         private void modemWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
@@ -57,7 +57,7 @@ namespace VDSL2Tool
             prgBar.Visibility = Visibility.Hidden;
 
             // get result
-            data = (ModemData)e.Result;
+            data = e.Error == null ? (ModemData)e.Result : null;
 
             // set values
             if (data != null)
@@ -212,30 +212,38 @@ namespace VDSL2Tool
                     //add required info
                     httpWebRequest.ContentType = "text/json";
                     httpWebRequest.Method = "POST";
-                    // write data to request
-                    using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
+                    try
                     {
-                        streamWriter.Write(json);
-                        streamWriter.Flush();
-                        // The request body must be written and closed before GetResponse sends the
-                        // request.
-                        streamWriter.Close();
+                        // write data to request
+                        using (StreamWriter streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
+                        {
+                            streamWriter.Write(json);
+                            streamWriter.Flush();
+                            // The request body must be written and closed before GetResponse sends the
+                            // request.
+                            streamWriter.Close();
+                        }
+                        //execute
+                        HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                        using (StreamReader streamReader = new StreamReader(httpResponse.GetResponseStream()))
+                        {
+                            string result = streamReader.ReadToEnd();
+                            // Only a body of exactly "OK" counts as success; any other text, including
+                            // "OK" with a trailing newline, is reported as a failure.
+                            if (result == "OK")
+                            {
+                                MessageBox.Show("Data upload succesfull, see http://vd.example/vdsl2tool/", "Data uploaded", MessageBoxButton.OK, MessageBoxImage.Information);
+                            }
+                            else
+                            {
+                                MessageBox.Show("Data upload failed", "Data fail", MessageBoxButton.OK, MessageBoxImage.Error);
+                            }
+                        }
                     }
-                    //execute
-                    HttpWebResponse httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                    using (StreamReader streamReader = new StreamReader(httpResponse.GetResponseStream()))
+                    catch (WebException)
                     {
-                        string result = streamReader.ReadToEnd();
-                        // Only a body of exactly "OK" counts as success; any other text, including
-                        // "OK" with a trailing newline, is reported as a failure.
-                        if (result == "OK")
-                        {
-                            MessageBox.Show("Data upload succesfull, see http://vd.example/vdsl2tool/", "Data uploaded", MessageBoxButton.OK, MessageBoxImage.Information);
-                        }
-                        else
-                        {
-                            MessageBox.Show("Data upload failed", "Data fail", MessageBoxButton.OK, MessageBoxImage.Error);
-                        }
+                        // The server was unreachable, timed out or answered with an error status.
+                        MessageBox.Show("Data upload failed", "Data fail", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 }
             }
