@@ -132,6 +132,8 @@ namespace Modems
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                reader?.Close();
+                response?.Close();
                 return false;
             }
         }

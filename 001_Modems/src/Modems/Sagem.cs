@@ -80,6 +80,7 @@ namespace Modems
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                cli?.Close();
             }
 
             return false;
