@@ -16,7 +16,7 @@ namespace Modems.Tests
         {
             string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
             string output = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory,
-                "../../../../../002_VDSL2Tool/src/VDSL2Tool/bin", configuration, "net48"));
+                "../../../../../src/VDSL2Tool/bin", configuration, "net48"));
 
             Assert.Empty(Directory.GetFiles(output, "*.dll"));
             string[] resources = Assembly.LoadFile(Path.Combine(output, "VDSL2Tool.exe")).GetManifestResourceNames();
