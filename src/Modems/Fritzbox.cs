@@ -68,7 +68,7 @@ namespace Modems
                 }
                 else
                 {
-                    result = result + (char)pass[i];
+                    result = result + pass[i];
                 }
             }
             return result;
@@ -203,19 +203,19 @@ namespace Modems
                 }
                 else if (line.StartsWith("VDSL Estimated Loop Length"))
                 {
-                    data.distanceA = (double)GetDataInt(line, "ft") * 0.3048;
+                    data.distanceA = GetDataInt(line, "ft") * 0.3048;
                 }
                 else if (line.StartsWith("G.Hs Estimated Near End Loop Length"))
                 {
-                    data.distanceB = (double)GetDataInt(line, "ft") * 0.3048;
+                    data.distanceB = GetDataInt(line, "ft") * 0.3048;
                 }
                 else if (line.StartsWith("G.Hs Estimated Far End Loop Length"))
                 {
-                    data.distanceC = (double)GetDataInt(line, "ft") * 0.3048;
+                    data.distanceC = GetDataInt(line, "ft") * 0.3048;
                 }
                 else if (line.StartsWith("Downstream Training Margin"))
                 {
-                    data.training = (double)GetDataFloat(line, "dB") / 10.0d;
+                    data.training = GetDataFloat(line, "dB") / 10.0d;
                 }
                 else if (line.StartsWith("Bandplan Type"))
                 {

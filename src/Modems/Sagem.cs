@@ -123,19 +123,17 @@ namespace Modems
 
             exp.SendLine("vdsl getsnr");
 
-            int n1;
-            string text1;
             while (endFound == false)
             {
-                n1 = telnet.Read(bytes, 0, bytes.Length);
-                if (n1 == 0)
+                n = telnet.Read(bytes, 0, bytes.Length);
+                if (n == 0)
                 {
                     endFound = true;
                 }
-                text1 = Encoding.ASCII.GetString(bytes, 0, n1);
-                b.Append(text1);
+                text = Encoding.ASCII.GetString(bytes, 0, n);
+                b.Append(text);
 
-                if (text1.Contains("#"))
+                if (text.Contains("#"))
                 {
                     endFound = true;
                 }
@@ -145,21 +143,19 @@ namespace Modems
             // session itself on end of stream.
             exp.SendLine("vdsl getsnr");
 
-            int n2;
-            string text2;
             while (true) {
-                n2 = telnet.Read(bytes, 0, bytes.Length);
-                if (n2 == 0)
+                n = telnet.Read(bytes, 0, bytes.Length);
+                if (n == 0)
                 {
                     // Close runs before parsing on both exit paths, so the connection is released
                     // even if parsing then throws.
                     Close();
                     return processData(b);
                 }
-                text2 = Encoding.ASCII.GetString(bytes, 0, n2);
-                b.Append(text2);
+                text = Encoding.ASCII.GetString(bytes, 0, n);
+                b.Append(text);
 
-                if (text2.Contains("#"))
+                if (text.Contains("#"))
                 {
                     break;
                 }
@@ -232,24 +228,24 @@ namespace Modems
                 }
                 else if(line.StartsWith("VDSL Estimated Loop Length"))  {
                     // Feet to metres: 1000 ft * 0.3048 = 304.8 m.
-                    data.distanceA = (double)GetDataInt(line, "ft") * 0.3048;
+                    data.distanceA = GetDataInt(line, "ft") * 0.3048;
                 }
                 else if(line.StartsWith("G.Hs Estimated Near End Loop Length"))  {
-                    data.distanceB = (double)GetDataInt(line, "ft") * 0.3048;
+                    data.distanceB = GetDataInt(line, "ft") * 0.3048;
                 }
                 else if(line.StartsWith("G.Hs Estimated Far End Loop Length"))  {
-                    data.distanceC = (double)GetDataInt(line, "ft") * 0.3048;
+                    data.distanceC = GetDataInt(line, "ft") * 0.3048;
                 }
                 else if(line.StartsWith("Downstream Training Margin"))  {
                     // The raw figure is in tenths of a dB: 65 becomes 6.5 dB.
-                    data.training = (double)GetDataFloat(line, "dB") / 10.0d;
+                    data.training = GetDataFloat(line, "dB") / 10.0d;
                 }
                 else if(line.StartsWith("Bandplan Type"))  {
                     data.profile = GetProfile(GetDataString(line, ""));
                 }
                 else if (line.StartsWith("Attenuation"))
                 {
-                    data.att = (double)GetDataFloat(line, "dB") / 10.0d;
+                    data.att = GetDataFloat(line, "dB") / 10.0d;
                 }
             }
 
